@@ -73,7 +73,7 @@ public class GradientProgressBar : TControl
             var seg = new Rectangle((int)x, 0, segW, track.Height);
             using var br = new LinearGradientBrush(
                 new Rectangle(seg.X, 0, Math.Max(1, seg.Width), Math.Max(1, seg.Height)),
-                p.Accent.Alpha(0), p.AccentAlt, 0);
+                p.Accent.Alpha(0), p.AccentAlt, 0f);
             br.InterpolationColors = new ColorBlend
             {
                 Colors = new[] { p.Accent.Alpha(0), p.Accent, p.AccentAlt, p.AccentAlt.Alpha(0) },
@@ -90,7 +90,7 @@ public class GradientProgressBar : TControl
         w = Num.Clamp(w, track.Height, track.Width);
         var fill = new Rectangle(0, 0, w, track.Height);
         using (var br = new LinearGradientBrush(
-            new Rectangle(0, 0, Math.Max(1, w), Math.Max(1, track.Height)), p.AccentDeep, p.AccentAlt, 0))
+            new Rectangle(0, 0, Math.Max(1, w), Math.Max(1, track.Height)), p.AccentDeep, p.AccentAlt, 0f))
         {
             g.FillRound(fill, r, br);
         }
@@ -107,7 +107,7 @@ public class GradientProgressBar : TControl
         g.SetClip(path);
         using var sh = new LinearGradientBrush(
             new Rectangle(Math.Max(0, sheenX), 0, Math.Max(1, sheenW), Math.Max(1, track.Height)),
-            Color.White.Alpha(0), Color.White.Alpha(90), 0);
+            Color.White.Alpha(0), Color.White.Alpha(90), 0f);
         g.FillRectangle(sh, sheenX, 0, sheenW, track.Height);
         g.Clip = oldClip;
     }

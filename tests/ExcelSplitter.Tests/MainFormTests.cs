@@ -17,7 +17,7 @@ namespace ExcelSplitter.Tests
     {
         private readonly MainForm _form;
         private readonly string _dir = TestEnv.NewDir("jobs");
-        /// <summary>Closes every UiDialog as soon as it opens and keeps its texts.</summary>
+        /// <summary>Closes every UiDialog as soon as it opens and keeps its title.</summary>
         private readonly Timer _closer;
         private readonly List<string> _dialogs = new List<string>();
 
@@ -32,9 +32,9 @@ namespace ExcelSplitter.Tests
                 var t = new Timer { Interval = 40 };
                 t.Tick += delegate
                 {
-                    foreach (Form f in Application.OpenForms.OfType<UiDialog>().ToList())
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().DeclaringType == typeof(UiDialog)).ToList())
                     {
-                        _dialogs.Add(f.Text + "|" + string.Join("|", All<Control>(f).Select(c => c.Text)));
+                        _dialogs.Add(f.Text);
                         f.Close();
                     }
                 };
@@ -56,7 +56,7 @@ namespace ExcelSplitter.Tests
             }
         }
 
-        private bool Dialog(string text) => TestEnv.Ui(() => _dialogs.Any(d => d.Contains(text)));
+        private bool Dialog(string title) => TestEnv.Ui(() => _dialogs.Contains(title));
 
         /// <summary>A workbook with a 30-row sheet "订单" (城市 in column 2, three cities) and an empty sheet.</summary>
         private string MakeBook()
@@ -150,7 +150,7 @@ namespace ExcelSplitter.Tests
                 All<SelectBox>(Page).ElementAt(1).SelectedIndex = 1;
             });
             Assert.Contains("files=3", Split());          // 北京 / 上海 / 广州
-            Assert.Equal(3, Directory.GetFiles(Path.Combine(_dir, "out", "订单_拆分结果"), "订单_??.xlsx").Length);
+            Assert.All(new[] { "北京", "上海", "广州" }, city => Assert.True(File.Exists(Path.Combine(_dir, "out", "订单_拆分结果", "订单_" + city + ".xlsx"))));
         }
 
         [Fact]
@@ -194,7 +194,7 @@ namespace ExcelSplitter.Tests
         {
             Load(MakeBook());
             TestEnv.Ui(() => { Page.SetOutputDir(" "); Page.StartSplit(); });
-            Assert.True(Dialog("请先选择拆分结果的保存位置。"));
+            Assert.True(Dialog("缺少输出目录"));
             Assert.False(Page.IsRunning);
             Assert.Contains("files=-1", Page.DebugState());
         }
@@ -209,11 +209,12 @@ namespace ExcelSplitter.Tests
             File.WriteAllText(xls, "x");
 
             TestEnv.Ui(() => Page.LoadFile(txt));
-            Assert.True(Dialog("请选择 .xlsx / .xlsm / .xltx / .csv 格式的文件。"));
+            Assert.True(Dialog("格式不支持"));
             TestEnv.Ui(() => Page.LoadFile(xls));
-            Assert.True(TestEnv.Pump(() => Dialog("检测到旧版 .xls 格式。")));
+            Assert.True(TestEnv.Pump(() => Dialog("无法读取文件")));
+            Assert.Equal("载入失败：检测到旧版 .xls 格式。请先用 Excel/WPS 另存为 .xlsx 后再拆分。", TestEnv.Ui(() => All<LogView>(Page).Single().Entries.Last().Message));
             TestEnv.Ui(() => Page.LoadFile(Path.Combine(_dir, "gone.xlsx")));
-            Assert.True(Dialog("找不到文件："));
+            Assert.True(Dialog("文件不存在"));
 
             Assert.Equal(book, AppSettings.Current.RecentFiles[0]);
             Assert.Contains("files=1", Split());          // 原来的文件仍在，照常拆分

@@ -22,13 +22,15 @@ namespace ExcelSplitter.Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
             var ready = new ManualResetEventSlim();
+            // The UI thread may not touch this class's statics before the constructor ends.
+            SynchronizationContext ui = null;
             UiThread = new Thread(() =>
             {
                 using (var host = new Form())
                 {
                     _ = host.Handle;
-                    _ui = new WindowsFormsSynchronizationContext();
-                    SynchronizationContext.SetSynchronizationContext(_ui);
+                    ui = new WindowsFormsSynchronizationContext();
+                    SynchronizationContext.SetSynchronizationContext(ui);
                     ready.Set();
                     Application.Run();
                 }
@@ -36,6 +38,7 @@ namespace ExcelSplitter.Tests
             UiThread.SetApartmentState(ApartmentState.STA);
             UiThread.Start();
             ready.Wait();
+            _ui = ui;
         }
 
         /// <summary>A fresh empty folder under the test root.</summary>

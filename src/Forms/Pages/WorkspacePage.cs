@@ -667,6 +667,9 @@ namespace ExcelSplitter.Forms.Pages
                         foreach (SheetInfo s in r.Sheets) { _sheetPick.Items.Add(s.Name); }
                         int picked = DefaultSheetIndex(r.Sheets);
                         if (picked >= 0) { _sheetPick.SelectedIndex = picked; }
+                        // The preview came from the same sheet; the grid must be rebound for it.
+                        _previewSheet = picked >= 0 ? r.Sheets[picked].Name : "";
+                        _boundTab = -1;
                         SetColumns(r.Columns);
                     }
                     finally { _pickSync = false; }
