@@ -55,8 +55,8 @@ namespace ExcelSplitter.Forms
 
             _host.Dock = DockStyle.Fill;
             _host.BackColor = Theme.P.AppBg;
+            // 关于页在第一次显示时才放进页面区：Mono 上隐藏时建好句柄的控件之后显示不出来。
             _host.Controls.Add(Workspace);
-            _host.Controls.Add(_about);
             Controls.Add(_host);
 
             _sidebar.Dock = DockStyle.Left;
@@ -112,6 +112,7 @@ namespace ExcelSplitter.Forms
         private void ShowPage(PageBase page)
         {
             _current = page;
+            if (page.Parent == null) _host.Controls.Add(page);
             Workspace.Visible = page == Workspace;
             _about.Visible = page == _about;
             page.BringToFront();
