@@ -29,6 +29,8 @@ namespace ExcelSplitter.Forms
         private readonly AboutPage _about = new AboutPage();
         private PageBase _current;
         private int _modeIndex;
+        private bool _maximized;
+        private Rectangle _restoreBounds;
 
         // 标题栏拖动与边缘缩放（托管实现，Mono 上同样可用）
         private Point _dragStart;
@@ -155,13 +157,19 @@ namespace ExcelSplitter.Forms
 
         private void ToggleMaximize()
         {
-            if (WindowState == FormWindowState.Maximized) WindowState = FormWindowState.Normal;
+            _maximized = !_maximized;
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                // Mono 读回的窗口状态总是 Normal，最大化后无法再还原：直接改窗口位置与大小
+                if (_maximized) { _restoreBounds = Bounds; Bounds = Screen.FromControl(this).WorkingArea; }
+                else Bounds = _restoreBounds;
+            }
             else
             {
-                MaximizedBounds = Screen.FromControl(this).WorkingArea;
-                WindowState = FormWindowState.Maximized;
+                if (_maximized) MaximizedBounds = Screen.FromControl(this).WorkingArea;
+                WindowState = _maximized ? FormWindowState.Maximized : FormWindowState.Normal;
             }
-            _btnMax.Icon = WindowState == FormWindowState.Maximized ? Glyph.Restore : Glyph.Maximize;
+            _btnMax.Icon = _maximized ? Glyph.Restore : Glyph.Maximize;
             _btnMax.Invalidate();
         }
 
@@ -178,7 +186,7 @@ namespace ExcelSplitter.Forms
 
         private void CaptionMouseDown(object sender, MouseEventArgs e)
         {
-            if (e.Button != MouseButtons.Left || WindowState == FormWindowState.Maximized) return;
+            if (e.Button != MouseButtons.Left || _maximized) return;
             _dragging = true;
             _dragStart = Cursor.Position;
             _formStart = Location;
@@ -218,7 +226,7 @@ namespace ExcelSplitter.Forms
                 else if (m.Msg == WM_LBUTTONUP) { _resizeHit = null; target.Capture = false; }
                 return true;
             }
-            int? hit = WindowChrome.EdgeHit(this, Cursor.Position);
+            int? hit = _maximized ? null : WindowChrome.EdgeHit(this, Cursor.Position);
             if (hit == null) return false;
             if (m.Msg == WM_MOUSEMOVE) { Cursor.Current = EdgeCursor(hit.Value); return false; }
             if (m.Msg != WM_LBUTTONDOWN) return false;
