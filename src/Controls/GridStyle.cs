@@ -28,7 +28,6 @@ public static class GridStyle
         grid.ColumnHeadersHeight = 34;
         grid.RowTemplate.Height = 30;
         grid.GridColor = p.CardBorder;
-        grid.BackgroundColor = grid.ResolveBackdrop();
 
         var cell = grid.DefaultCellStyle;
         cell.BackColor = p.Card;

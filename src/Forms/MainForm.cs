@@ -87,7 +87,7 @@ namespace ExcelSplitter.Forms
             _caption.DoubleClick += delegate { ToggleMaximize(); };
             Controls.Add(_caption);
 
-            Retranslate();
+            ApplyTexts();
             Navigate(0);
             Application.AddMessageFilter(this);
         }
@@ -126,6 +126,15 @@ namespace ExcelSplitter.Forms
         /// <summary>语言切换后刷新侧栏、导航、标题栏和两个页面的全部文本。</summary>
         public void Retranslate()
         {
+            ApplyTexts();
+            Workspace.Retranslate();
+            _about.Retranslate();
+            _caption.PageTitle = _current.Title;
+            Invalidate(true);
+        }
+
+        private void ApplyTexts()
+        {
             RightToLeft = Lang.Current.Rtl ? RightToLeft.Yes : RightToLeft.No;
             _sidebar.SectionText = Lang.T("功能菜单");
             _sidebar.FootNote = Lang.T("本地离线运行 · 文件不上传");
@@ -134,10 +143,6 @@ namespace ExcelSplitter.Forms
             _nav[1].Title = Lang.T("按固定行数拆分");
             _nav[2].Title = Lang.T("按列值分组拆分");
             _nav[3].Title = Lang.T("关于");
-            Workspace.Retranslate();
-            _about.Retranslate();
-            if (_current != null) _caption.PageTitle = _current.Title;
-            Invalidate(true);
         }
 
         public void ShowSettings()
@@ -158,7 +163,7 @@ namespace ExcelSplitter.Forms
         private void ToggleMaximize()
         {
             _maximized = !_maximized;
-            if (Type.GetType("Mono.Runtime") != null)
+            if (Gfx.OnMono)
             {
                 // Mono 读回的窗口状态总是 Normal，最大化后无法再还原：直接改窗口位置与大小
                 if (_maximized) { _restoreBounds = Bounds; Bounds = Screen.FromControl(this).WorkingArea; }

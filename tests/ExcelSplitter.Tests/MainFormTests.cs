@@ -118,10 +118,9 @@ namespace ExcelSplitter.Tests
             {
                 _form.Navigate(2);
                 var picks = All<SelectBox>(Page).ToList();
-                Assert.Equal(new[] { "编号", "城市" }, Enumerable.Range(0, picks[1].Items.Count).Select(i => { picks[1].SelectedIndex = i; return picks[1].SelectedItem; }));
+                Assert.Equal(new[] { "编号", "城市" }, picks[1].Items);
                 All<ToggleSwitch>(Page).Single(t => t.Visible).Checked = false;
-                picks[1].SelectedIndex = 0;
-                Assert.Equal("第 1 列", picks[1].SelectedItem);
+                Assert.Equal(new[] { "第 1 列", "第 2 列" }, picks[1].Items);
                 picks[0].SelectedIndex = 1;
                 Assert.Equal("空表", picks[0].SelectedItem);
             });
