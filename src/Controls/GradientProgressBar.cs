@@ -103,7 +103,7 @@ public class GradientProgressBar : TControl
         int sheenX = (int)((cyc < 1 ? cyc : 2 - cyc) * (w + sheenW)) - sheenW;
         using var path = Gfx.Round(fill, r);
         // The clip is saved and restored so that later painting is not confined to the fill shape.
-        var oldClip = g.Clip;
+        using var oldClip = g.Clip;
         g.SetClip(path);
         using var sh = new LinearGradientBrush(
             new Rectangle(Math.Max(0, sheenX), 0, Math.Max(1, sheenW), Math.Max(1, track.Height)),

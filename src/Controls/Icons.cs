@@ -122,7 +122,7 @@ public static class Icons
             Color.FromArgb(60, Color.White), Color.FromArgb(0, Color.White), 90f))
         using (var path = Gfx.Round(r, radius))
         {
-            var clip = g.Clip;
+            using var clip = g.Clip;
             g.SetClip(path);
             g.FillRectangle(hb, hi);
             g.Clip = clip;

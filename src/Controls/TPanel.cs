@@ -323,9 +323,10 @@ namespace ExcelSplitter.Controls
         protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); Invalidate(); }
 
         /// <summary>
-        /// Returning true for every key means Tab and the arrow keys also reach OnKeyDown.
+        /// Space and Enter are input keys for OnKeyDown; Tab and the arrow keys stay dialog keys, so
+        /// focus moves on.
         /// </summary>
-        protected override bool IsInputKey(Keys keyData) => true;
+        protected override bool IsInputKey(Keys keyData) => keyData == Keys.Space || keyData == Keys.Return || base.IsInputKey(keyData);
         protected override void OnKeyDown(KeyEventArgs e)
         {
             // Space and Enter act as a click.
