@@ -199,7 +199,8 @@ namespace ExcelSplitter.Core
                     var dst = nb.Worksheets.FirstOrDefault() ?? nb.AddWorksheet(Lang.T("数据"));
                     dst.Name = Lang.T("数据");
                     int r = 1;
-                    if (header && o.RepeatHeader)
+                    // Without RepeatHeader only the first part carries the header.
+                    if (header && (o.RepeatHeader || c == 0))
                     {
                         CopyRow(ws, dst, 1, r, lastCol, o.KeepFormatting, forceHeaderStyle: true);
                         r++;
