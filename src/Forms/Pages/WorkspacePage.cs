@@ -634,6 +634,8 @@ namespace ExcelSplitter.Forms.Pages
                     if (r.Error != null)
                     {
                         _lblStatus.Text = Lang.T("载入失败");
+                        // The file loaded before stays loaded, so it can still be split.
+                        _btnStart.Enabled = _sourcePath.Length > 0 && _cts == null;
                         _log.Append(Lang.F("载入失败：{0}", r.Error.Message), LogLevel.Error);
                         UiDialog.Error(FindForm(), Lang.T("无法读取文件"), r.Error.Message);
                         return;
