@@ -137,8 +137,14 @@ namespace ExcelSplitter.Tests
             {
                 _form.Navigate(1);
                 All<FieldBox>(Page).First().Text = "10";
+                All<ToggleSwitch>(Page).First().Checked = false;   // 不重复标题行：只有第一个文件带表头
             });
             Assert.Contains("files=3", Split());
+            string parts = Path.Combine(_dir, "out", "订单_拆分结果", "订单_第{0}部分.xlsx");
+            using (var first = new XLWorkbook(string.Format(parts, "001")))
+                Assert.Equal(new[] { "编号", "N1" }, new[] { 1, 2 }.Select(r => first.Worksheet(1).Cell(r, 1).GetString()));
+            using (var second = new XLWorkbook(string.Format(parts, "002")))
+                Assert.Equal("N11", second.Worksheet(1).Cell(1, 1).GetString());
             TestEnv.Ui(() => All<FieldBox>(Page).First().Text = "0");
             Assert.Contains("files=1", Split());           // 不合法的行数回到 1000
             Assert.Equal("1000", TestEnv.Ui(() => All<FieldBox>(Page).First().Text));
@@ -174,6 +180,19 @@ namespace ExcelSplitter.Tests
             });
             Assert.StartsWith("文件名\t分组\t数据行\t大小", text);
             Assert.Contains("订单_订单.xlsx\t订单\t30\t", text);
+        }
+
+        [Fact]
+        public void TabMovesOnFromAFlatButton()
+        {
+            TestEnv.Ui(() =>
+            {
+                var button = All<FlatButton>(Page).First(b => b.Visible && b.Enabled);
+                button.Select();
+                var tab = Message.Create(button.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)Keys.Tab, IntPtr.Zero);
+                Assert.True(button.PreProcessMessage(ref tab));
+                Assert.NotSame(button, Page.ActiveControl);
+            });
         }
 
         [Fact]
