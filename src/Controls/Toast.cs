@@ -24,13 +24,10 @@ public class Toast : TControl
         _icon = icon;
         _accent = accent;
         Height = 48;
-        using (var g = CreateGraphics())
-        {
-            // The width follows the message with 92 px for the icon and margins, and is never
-            // below 220.
-            Width = Math.Max(220,
-                TextRenderer.MeasureText(message, Theme.FontBodyBold).Width + 92);
-        }
+        // The width follows the message with 92 px for the icon and margins, and is never
+        // below 220.
+        Width = Math.Max(220,
+            TextRenderer.MeasureText(message, Theme.FontBodyBold).Width + 92);
         SetStyle(ControlStyles.Selectable, false);
         TabStop = false;
         // 提示条盖在主区域卡片上；做成非卡片色让它不会与下方卡片产生混色暗边

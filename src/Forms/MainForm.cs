@@ -107,7 +107,7 @@ namespace ExcelSplitter.Forms
         public void Navigate(int index)
         {
             if (index < NavModes.Length) { _modeIndex = index; Workspace.SetMode(NavModes[index]); }
-            ShowPage(index < NavModes.Length ? (PageBase)Workspace : _about);
+            ShowPage(index < NavModes.Length ? Workspace : _about);
             for (int i = 0; i < _nav.Length; i++) _nav[i].Active = i == index;
         }
 

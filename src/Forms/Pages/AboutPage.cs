@@ -157,7 +157,7 @@ namespace ExcelSplitter.Forms.Pages
 
             private static bool FitsOneLine(Graphics g, int noteWidth, string text, Font font)
             {
-                return g.MeasureString(text, font).Width <= (float)TextAreaWidth(noteWidth);
+                return g.MeasureString(text, font).Width <= TextAreaWidth(noteWidth);
             }
 
             // 副标题能放下整行就保持普通粗体，放不下再让出一档宽度。
@@ -240,7 +240,6 @@ namespace ExcelSplitter.Forms.Pages
                     Color.White, 1.6f);
 
                 // 文本区横向统一：图标右边预留一个空白区，副标题与说明更好区分
-                int textLeft = TextLeft;
                 // Uses Width, not the rectangle r that is one pixel narrower, because
                 // TextAreaWidth already subtracts that pixel.
                 int textW = TextAreaWidth(Width);
@@ -251,13 +250,13 @@ namespace ExcelSplitter.Forms.Pages
                 bool leadMulti = leadH > LeadOneLine;
 
                 Gfx.Text(g, Lead, LeadFont(g, Width, Lead), Pal.TextPrimary,
-                    new Rectangle(textLeft, textTop, textW, leadH),
+                    new Rectangle(TextLeft, textTop, textW, leadH),
                     leadMulti ? ContentAlignment.TopLeft : ContentAlignment.MiddleLeft,
                     noWrap: !leadMulti);
 
                 int bodyTop = textTop + leadH + LeadGap;
                 Gfx.Text(g, Body, Theme.FontBody, Pal.TextSecondary,
-                    new Rectangle(textLeft, bodyTop, textW, Math.Max(TextRight, r.Bottom - PadBottom - bodyTop)),
+                    new Rectangle(TextLeft, bodyTop, textW, Math.Max(TextRight, r.Bottom - PadBottom - bodyTop)),
                     ContentAlignment.TopLeft,
                     noWrap: false);
             }

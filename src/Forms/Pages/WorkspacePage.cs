@@ -314,11 +314,10 @@ namespace ExcelSplitter.Forms.Pages
         private string CurrentStatusText()
         {
             if (_runActive) { return Lang.T("正在拆分…"); }
-            SplitReport rr = _report;
-            if (rr != null && rr.Files != null && rr.Files.Count > 0)
+            if (_report != null && _report.Files != null && _report.Files.Count > 0)
             {
                 return Lang.F("完成 · 生成 {0} 个文件 · {1} 行 · 用时 {2}s",
-                    rr.Files.Count, rr.TotalRows.ToString("N0", CultureInfo.InvariantCulture), rr.Elapsed.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture));
+                    _report.Files.Count, _report.TotalRows.ToString("N0", CultureInfo.InvariantCulture), _report.Elapsed.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture));
             }
             if (_sourcePath.Length == 0) { return Lang.T("准备就绪 · 请先载入一个 Excel 文件"); }
             return Lang.T("文件已就绪 · 点击「开始拆分」执行任务");
