@@ -1124,7 +1124,7 @@ namespace ExcelSplitter.Forms.Pages
 
         // —— 自检/调试 ——
 
-        public void SelectTab(int index) { if (index >= 0 && index <= 2) { _tabs.SelectedIndex = index; } }
+        public void SelectTab(int index) { if (index >= TabPreview && index <= TabFiles) { _tabs.SelectedIndex = index; } }
         public void SetOutputDir(string dir) { _outBox.Text = dir ?? ""; }
         public string DebugState()
         {
