@@ -8,7 +8,7 @@ namespace ExcelSplitter.Controls
     /// <summary>窗口顶部品牌栏：品牌区（logo + 名称）+ 页面标题。</summary>
     public class CaptionBar : TPanel
     {
-        public override System.Drawing.Color SurfaceColor => Theme.P.CaptionBg;
+        public override Color SurfaceColor => Theme.P.CaptionBg;
 
         public string PageTitle { get; set; } = "";
 

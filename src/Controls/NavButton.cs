@@ -29,7 +29,7 @@ namespace ExcelSplitter.Controls
         /// <summary>
         /// Child controls take the sidebar's top colour.
         /// </summary>
-        public override System.Drawing.Color SurfaceColor => Theme.P.SideTop;
+        public override Color SurfaceColor => Theme.P.SideTop;
 
         /// <summary>侧栏给出的同款渐变底色；不在侧栏上时退回纯色。</summary>
         private void FillBackdrop(Graphics g)

@@ -9,7 +9,7 @@ namespace ExcelSplitter.Controls
     /// <summary>左侧垂直渐变 + 右上角光斑的主题导航栏。</summary>
     public class Sidebar : TPanel
     {
-        public override System.Drawing.Color SurfaceColor => Theme.P.SideTop;
+        public override Color SurfaceColor => Theme.P.SideTop;
 
         /// <summary>沿高度插值的渐变色。供悬浮在侧栏上的按钮取色，让其底色连续、不接缝。</summary>
         public Color ColorAt(int y)
@@ -35,10 +35,10 @@ namespace ExcelSplitter.Controls
             // 右上角光斑
             int d = Math.Max(180, Width * 2);
             var glowRect = new Rectangle(Width - d / 2, -d / 2, d, d);
-            using (var path = new System.Drawing.Drawing2D.GraphicsPath())
+            using (var path = new GraphicsPath())
             {
                 path.AddEllipse(glowRect);
-                using var glow = new System.Drawing.Drawing2D.PathGradientBrush(path)
+                using var glow = new PathGradientBrush(path)
                 {
                     CenterColor = Gfx.Alpha(p.SideGlow, 26),
                     SurroundColors = new[] { Gfx.Alpha(p.SideGlow, 0) }

@@ -309,7 +309,7 @@ namespace ExcelSplitter.Forms.Pages
                     noWrap: true);
 
                 string ver = "v" + AppInfo.Version;
-                Size verSize = System.Windows.Forms.TextRenderer.MeasureText(ver, Theme.FontSmallBold);
+                Size verSize = TextRenderer.MeasureText(ver, Theme.FontSmallBold);
                 // The badge is the measured text plus 20 px padding each side, centred on the
                 // brand mark's axis.
                 Rectangle verRect = new Rectangle(cx - (verSize.Width + 40) / 2, content.Y + 180, verSize.Width + 40, 26);

@@ -472,7 +472,7 @@ namespace ExcelSplitter.Forms.Pages
             int w = 0;
             foreach (string t in _tabTexts)
             {
-                w = Math.Max(w, System.Windows.Forms.TextRenderer.MeasureText(t, Theme.FontSmallBold).Width);
+                w = Math.Max(w, TextRenderer.MeasureText(t, Theme.FontSmallBold).Width);
             }
             // Each tab gets the width of the widest label, plus 20 px in total, with a floor of
             // 312. For example, three labels whose widest is 80 px give 260, so 312 is used.
@@ -483,7 +483,7 @@ namespace ExcelSplitter.Forms.Pages
         {
             // An empty text measures as 0, so a label with no text takes no room. Otherwise 18 px
             // of padding is added.
-            return text.Length == 0 ? 0 : System.Windows.Forms.TextRenderer.MeasureText(text, font).Width + 18;
+            return text.Length == 0 ? 0 : TextRenderer.MeasureText(text, font).Width + 18;
         }
 
         private void LayoutExec()
