@@ -180,7 +180,7 @@ namespace ExcelSplitter.App
         private static string Map(CultureInfo ci)
         {
             // Null and cultures with no name return null, so Detect moves on to its next source.
-            // InvariantCulture has Name "" and is caught at line 138.
+            // InvariantCulture has Name "" and is caught by the empty-name check below.
             if (ci == null) return null;
 
             // Lower-cased so "zh-TW", "zh-tw" and "ZH-Hant" are all treated the same. The returned

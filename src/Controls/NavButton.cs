@@ -95,7 +95,7 @@ namespace ExcelSplitter.Controls
             int tx = iconBox.Right + 12;
             // The text width stays at least 40 px on narrow rows.
             int tw = Math.Max(40, row.Right - tx - 10);
-            bool inset = Description.Length > 0;
+            bool hasDescription = Description.Length > 0;
 
             // 标题过宽时先换小号字，仍放不下再改为两行。
             Font font = _active ? Theme.FontBodyBold : Theme.FontBody;
@@ -112,11 +112,11 @@ namespace ExcelSplitter.Controls
             // the title sits at +10 and the description at +29.
             var tr = wrap
                 ? new Rectangle(tx, row.Y + 4, tw, Math.Max(20, row.Height - 8))
-                : new Rectangle(tx, inset ? row.Y + 10 : row.Y + (row.Height - 20) / 2, tw, 20);
+                : new Rectangle(tx, hasDescription ? row.Y + 10 : row.Y + (row.Height - 20) / 2, tw, 20);
             Gfx.Text(g, Title, font,
                 _active ? Color.White : Gfx.Blend(p.SideSubText, Color.White, hv),
                 tr, ContentAlignment.MiddleLeft, !wrap);
-            if (inset)
+            if (hasDescription)
                 Gfx.Text(g, Description, Theme.FontTiny,
                     _active ? Gfx.Alpha(Color.White, 205) : Gfx.Alpha(p.SideMuted, 235),
                     new Rectangle(tx, row.Y + 29, tw, 17), ContentAlignment.MiddleLeft);
